@@ -20,6 +20,24 @@ namespace RALRETRA.Connector.Net3
         internal InvocationInvokeException(string s, System.Exception e) : base(s, e) { }
     }
 
+    public class InvocationRequestException : InvocationException
+    {
+        internal bool validationError = false;
+
+        public bool ValidationError
+        {
+            get { return validationError; }
+        }
+
+        internal InvocationRequestException(string s) : base(s) { }
+        internal InvocationRequestException(string s, System.Exception e) : base(s, e) { }
+    }
+
+    public class InvocationTimeoutException : InvocationException
+    {
+        internal InvocationTimeoutException(string s) : base(s) { }
+    }
+
     public class InvocationBackendException : InvocationException
     {
         private Boolean fatal = false;
@@ -393,6 +411,7 @@ namespace RALRETRA.Connector.Net3
             try
             {
                 ret = client.client.Call(ref msg);
+                outParamsGet = false;
             }
             catch (RALRETRAConnectorException e)
             {
@@ -454,6 +473,7 @@ namespace RALRETRA.Connector.Net3
             try
             {
                 ret = client.client.Get(ref msg, timeout);
+                outParamsGet = false;
             }
             catch (RALRETRAConnectorException e)
             {
@@ -508,13 +528,14 @@ namespace RALRETRA.Connector.Net3
             try
             {
                 ret = client.client.Get(ref msg, msgID, timeout);
+                outParamsGet = false;
             }
             catch (RALRETRAConnectorException e)
             {
                 throw new InvocationException(e.Message, e);
             }
 
-            if (ret == -1)
+            if (ret == -1 || ret == -3)
                 throw new InvocationException(client.ErrorInfoString());
 
             if (ret == -2)
