@@ -732,7 +732,7 @@ namespace RALRETRA.Connector.Net
                 // Like the other string getters, this allocates a slot that receives a pointer to
                 // a native ANSI string. The string is copied into a managed string before the slot
                 // is freed. The native string itself is never freed here.
-                IntPtr ptr =  Marshal.AllocCoTaskMem(4);
+                IntPtr ptr =  Marshal.AllocCoTaskMem(IntPtr.Size);
 
                 try {
                     int rc = dapic_getDapiMessageID(hDapi, ptr);
@@ -761,7 +761,7 @@ namespace RALRETRA.Connector.Net
         public  string CorrelID
         {
             get {
-                IntPtr ptr = Marshal.AllocCoTaskMem(4);
+                IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
                 try {
                     int rc;
@@ -811,7 +811,7 @@ namespace RALRETRA.Connector.Net
                     try {
                         // ptr starts as IntPtr.Zero so the finally block can free it even if the
                         // allocation itself throws. Freeing IntPtr.Zero is a no-op.
-                        ptr =  Marshal.AllocCoTaskMem(4);
+                        ptr =  Marshal.AllocCoTaskMem(IntPtr.Size);
                         rc = dapic_getRequestUUID(hDapi, ptr);
                     } catch (Exception e) {
                         throw new RALRETRAConnectorException("Unexpected exception while getting request UUID.", e);
@@ -849,7 +849,7 @@ namespace RALRETRA.Connector.Net
                 int rc; 
 
                 try {
-                    ptr =  Marshal.AllocCoTaskMem(4);
+                    ptr =  Marshal.AllocCoTaskMem(IntPtr.Size);
                     // One native call both creates and stores the UUID on this message. The
                     // returned string is a copy of what was stored.
                     rc = dapic_generateAndSetRequestUUID(hDapi, ptr);
@@ -873,7 +873,7 @@ namespace RALRETRA.Connector.Net
         public  string Name
         {
             get {
-                IntPtr ptr = Marshal.AllocCoTaskMem(4);
+                IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
                 try {
                     int rc = dapic_getDapiName(hDapi, ptr);
@@ -1000,7 +1000,7 @@ namespace RALRETRA.Connector.Net
         public  string WarningCode
         {
             get {
-                IntPtr ptr = Marshal.AllocCoTaskMem(4);
+                IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
                 try {
                     int rc = dapic_getDapiWarningCode(hDapi, ptr);
@@ -1027,7 +1027,7 @@ namespace RALRETRA.Connector.Net
         public  string WarningMessage
         {
             get {
-                IntPtr ptr = Marshal.AllocCoTaskMem(4);
+                IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
                 try {
                     int rc = dapic_getDapiWarningMessage(hDapi, ptr);
@@ -1138,7 +1138,7 @@ namespace RALRETRA.Connector.Net
         public  string ErrorCode
         {
             get {
-                IntPtr ptr = Marshal.AllocCoTaskMem(4);
+                IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
                 try {
                     int rc = dapic_getDapiErrorCode(hDapi, ptr);
@@ -1164,7 +1164,7 @@ namespace RALRETRA.Connector.Net
         public  string ErrorMessage
         {
             get {
-                IntPtr ptr = Marshal.AllocCoTaskMem(4);
+                IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
                 try {
                     int rc = dapic_getDapiErrorMessage(hDapi, ptr);
@@ -1191,7 +1191,7 @@ namespace RALRETRA.Connector.Net
         public  string ClientUserName
         {
             get {
-                IntPtr ptr = Marshal.AllocCoTaskMem(4);
+                IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
                 try {
                     // The native declaration names its first argument hClient, but the message
@@ -1231,7 +1231,7 @@ namespace RALRETRA.Connector.Net
         public  string ServerUserName
         {
             get {
-                IntPtr ptr = Marshal.AllocCoTaskMem(4);
+                IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
                 try {
                     int rc = dapic_getDapiServerUserName(hDapi, ptr);
@@ -1497,7 +1497,7 @@ namespace RALRETRA.Connector.Net
 
         private void GetInParamDefs()
         {
-            IntPtr ptr = Marshal.AllocCoTaskMem(4);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
                 IntPtr ptr2;
@@ -1540,7 +1540,7 @@ namespace RALRETRA.Connector.Net
 
         private void GetOutParamDefs()
         {
-            IntPtr ptr = Marshal.AllocCoTaskMem(4);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
                 IntPtr ptr2;
@@ -1576,7 +1576,7 @@ namespace RALRETRA.Connector.Net
 
         private string GetInputsetName()
         {
-            IntPtr ptr = Marshal.AllocCoTaskMem(4);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
                 int rc = dapic_getDapiInputsetName(hDapi, ptr);
@@ -1599,7 +1599,7 @@ namespace RALRETRA.Connector.Net
 
         private string GetResultsetName()
         {
-            IntPtr ptr = Marshal.AllocCoTaskMem(4);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
                 int rc = dapic_getDapiResultsetName(hDapi, ptr);
@@ -1620,7 +1620,7 @@ namespace RALRETRA.Connector.Net
 
         private void GetInputsetParamDefs()
         {
-            IntPtr ptr = Marshal.AllocCoTaskMem(4);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
                 IntPtr ptr2;
@@ -1653,7 +1653,7 @@ namespace RALRETRA.Connector.Net
 
         private void GetResultsetParamDefs()
         {
-            IntPtr ptr = Marshal.AllocCoTaskMem(4);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
                 IntPtr ptr2;
@@ -1685,7 +1685,7 @@ namespace RALRETRA.Connector.Net
 
         private void GetInRowsetParamDefs()
         {
-            IntPtr ptr = Marshal.AllocCoTaskMem(4);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
                 IntPtr ptr2;
@@ -1729,7 +1729,7 @@ namespace RALRETRA.Connector.Net
 
         private void GetOutRowsetParamDefs()
         {
-            IntPtr ptr = Marshal.AllocCoTaskMem(4);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
                 IntPtr ptr2;
@@ -2751,7 +2751,7 @@ namespace RALRETRA.Connector.Net
         {
             // The slot receives a pointer to the native bytes. The size comes back through the ref
             // argument.
-            IntPtr ptr = Marshal.AllocCoTaskMem(4);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
                 int size = 0, rc = dapic_getParamBytes(hDapi, name, ptr, ref size);
@@ -3069,7 +3069,7 @@ namespace RALRETRA.Connector.Net
         {
             // The same out-slot pattern as GetBytes is used, but a native NULL yields
             // DBNull.Value, for use in a DataRow.
-            IntPtr ptr = Marshal.AllocCoTaskMem(4);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
                 int size = 0, rc = dapic_getRowBytes(hRow, name, ptr, ref size);
@@ -3322,7 +3322,7 @@ namespace RALRETRA.Connector.Net
 
         private object GetParamsetBytes(IntPtr hPrms, string name)
         {
-            IntPtr ptr = Marshal.AllocCoTaskMem(4);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
                 int size = 0, rc = dapic_getParamsetBytes(hPrms, name, ptr, ref size);
