@@ -350,12 +350,14 @@ static Paramset *rowAt(Rows *r, unsigned n, Client *c)
     return r->row[n - 1];
 }
 
-static void copyBytes(Value *v, const unsigned char *b, int size)
+/* A copy of the bytes; never NULL, so that an empty value has an address. */
+static unsigned char *dupBytes(const unsigned char *b, int size)
 {
-    v->bytes = malloc(size + 1);   /* never NULL, so that an empty value has an address */
-    if (size > 0) memcpy(v->bytes, b, size);
-    v->bytes[size] = 0;
-    v->size = size;
+    unsigned char *copy = malloc(size + 1);
+
+    if (size > 0) memcpy(copy, b, size);
+    copy[size] = 0;
+    return copy;
 }
 
 static void copyPs(Paramset *dst, Paramset *src, Service *s);
@@ -379,7 +381,7 @@ static void copyPs(Paramset *dst, Paramset *src, Service *s)
         dst->v[i] = src->v[j];
         dst->v[i].bytes = NULL;
         dst->v[i].rows = NULL;
-        if (src->v[j].bytes) copyBytes(&dst->v[i], src->v[j].bytes, src->v[j].size);
+        if (src->v[j].bytes) dst->v[i].bytes = dupBytes(src->v[j].bytes, src->v[j].size);
         if (src->v[j].rows) {
             dst->v[i].rows = calloc(1, sizeof(Rows));
             dst->v[i].rows->cols = rowsetCols(s, d->name);
@@ -402,7 +404,7 @@ static int setv(Client *c, Paramset *ps, const char *name, int type, Value *x)
     clearValue(&ps->v[i]);
     ps->v[i] = *x;
     ps->v[i].bytes = NULL;
-    if (type == BINARY) copyBytes(&ps->v[i], x->bytes, x->size);
+    if (type == BINARY) ps->v[i].bytes = dupBytes(x->bytes, x->size);
     return 0;
 }
 
@@ -1087,9 +1089,7 @@ int dapic_setRequestBytes(Dapi *d, unsigned char *b, int size)
     d->bodySize = 0;
     d->hasBody = b != NULL;
     if (b) {
-        Value v = { 0 };
-        copyBytes(&v, b, size);
-        d->body = v.bytes;
+        d->body = dupBytes(b, size);
         d->bodySize = size;
     }
     return 0;
@@ -1120,9 +1120,7 @@ static Reply *serve(Dapi *d)
     copyRows(&r->resultset, &d->inputset, d->s, d->c);
     r->hasBody = d->hasBody;
     if (d->hasBody) {
-        Value v = { 0 };
-        copyBytes(&v, d->body, d->bodySize);
-        r->body = v.bytes;
+        r->body = dupBytes(d->body, d->bodySize);
         r->bodySize = d->bodySize;
     }
     return r;
