@@ -33,6 +33,9 @@ namespace RALRETRA.Connector.Net
         /// </summary>
         internal IntPtr hClient;
 
+        // The listener handed to the native client, kept alive while the client may call it.
+        private MulticastDelegate listener;
+
         [DllImport("dapic.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
         internal static extern int dapic_setWrapperSystemType(String systemType);
         [DllImport("dapic.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
@@ -1020,7 +1023,7 @@ namespace RALRETRA.Connector.Net
             try
             {
                 // No context pointer is passed, so listeners always receive Zero as ctx.
-                return dapic_setEventListener(hClient, listener, IntPtr.Zero);
+                return dapic_setEventListener(hClient, this.listener = listener, IntPtr.Zero);
             }
             catch (RALRETRAConnectorException e)
             {
@@ -1038,7 +1041,7 @@ namespace RALRETRA.Connector.Net
             {
                 // Replaces the listener on the native client with this enhanced form; ctx is
                 // always Zero as well.
-                return dapic_setEnhancedEventListener(hClient, listener, IntPtr.Zero);
+                return dapic_setEnhancedEventListener(hClient, this.listener = listener, IntPtr.Zero);
             }
             catch (RALRETRAConnectorException e)
             {

@@ -1357,9 +1357,10 @@ namespace RALRETRA.Connector.Net
                         case DapiCParamType.XML :
                             // An XML-typed parameter replaces the whole request body rather than
                             // setting a named field. Only byte[], string and XmlDocument values
-                            // are sent; a value of any other type sends nothing.
+                            // are sent; a null value or a value of any other type sends nothing.
                             object v = d.Value;
 
+                            if (v == null) break;
                             if (v.GetType() == typeof(byte[])) SetRequest((byte[])v);
                             else if (v.GetType() == typeof(string)) SetRequest((string)v);
                             else if (v.GetType() == typeof(XmlDocument)) SetRequest((XmlDocument)v);
