@@ -10,9 +10,6 @@ namespace RALRETRA.Connector.Net3
 		private InvocationClientFactory factory; //managed
 		internal int refs;
 		private bool disposed = false;
-		// The delegates handed to the native client, kept for the client's life.
-		private RALRETRA.Connector.Net.DapiClient.EventListener eventListener;
-		private RALRETRA.Connector.Net.DapiClient.EnhancedEventListener enhancedEventListener;
 
 		/// <summary>
 		/// Cdecl matches how the native side calls back into these listeners.
@@ -91,7 +88,10 @@ namespace RALRETRA.Connector.Net3
 			// Suppressed before DisposeImpl, so the finalizer does not run again even if the
 			// release throws here.
 			GC.SuppressFinalize(this);
-			DisposeImpl();
+			lock (this)
+			{
+				DisposeImpl();
+			}
 		}
 
 		/// <summary>
@@ -377,7 +377,7 @@ namespace RALRETRA.Connector.Net3
 			{
 				// The caller's listener is wrapped in the native client's own delegate type; a
 				// non-zero return code counts as failure.
-				int rc = client.SetEventListener(eventListener = new RALRETRA.Connector.Net.DapiClient.EventListener(listener.Invoke));
+				int rc = client.SetEventListener(new RALRETRA.Connector.Net.DapiClient.EventListener(listener.Invoke));
 				if (rc != 0)
 				{
 					throw new InvocationClientException("Error setting event listener");
@@ -399,7 +399,7 @@ namespace RALRETRA.Connector.Net3
 			{
 				// Same wrapping and return-code rule as SetEventListener, for the listener that
 				// also receives queue and function details.
-				int rc = client.SetEnhancedEventListener(enhancedEventListener = new RALRETRA.Connector.Net.DapiClient.EnhancedEventListener(listener.Invoke));
+				int rc = client.SetEnhancedEventListener(new RALRETRA.Connector.Net.DapiClient.EnhancedEventListener(listener.Invoke));
 				if (rc != 0)
 				{
 					throw new InvocationClientException("Error setting event listener");
