@@ -418,15 +418,15 @@ namespace RALRETRA.Connector.Net3
                 throw new InvocationException(e.Message, e.InnerException);
             }
 
-            if (ret == -1 || ret == -3)
+            if (ret == DapiClient.ERROR_DAPIC || ret == DapiClient.ERROR_VALIDATION)
             {
                 InvocationInvokeException iie = new InvocationInvokeException(client.ErrorInfoString());
-                iie.validationError = (ret == -3);
+                iie.validationError = (ret == DapiClient.ERROR_VALIDATION);
 
                 throw iie;
             }
 
-            if (ret == -2)
+            if (ret == DapiClient.ERROR_BACKEND)
                 throw new InvocationBackendException(
                     msg.IsFatalErrorIssued,
                     msg.ErrorCode,
@@ -480,15 +480,15 @@ namespace RALRETRA.Connector.Net3
                 throw new InvocationException(e.Message, e);
             }
 
-            if (ret == -1 || ret == -3)
+            if (ret == DapiClient.ERROR_DAPIC || ret == DapiClient.ERROR_VALIDATION)
             {
                 InvocationInvokeException iie = new InvocationInvokeException(client.ErrorInfoString());
-                iie.validationError = (ret == -3);
+                iie.validationError = (ret == DapiClient.ERROR_VALIDATION);
 
                 throw iie;
             }
 
-            if (ret == -2)
+            if (ret == DapiClient.ERROR_BACKEND)
                 throw new InvocationBackendException(
                     msg.IsFatalErrorIssued,
                     msg.ErrorCode,
@@ -503,22 +503,22 @@ namespace RALRETRA.Connector.Net3
 
         public Boolean Receive()
         {
-            return Receive(-2);
+            return Receive(DapiClient.TIMEOUT_DEFAULT);
         }
 
         public Boolean ReceiveInfinite()
         {
-            return Receive(-1);
+            return Receive(DapiClient.TIMEOUT_INFINITE);
         }
 
         public Boolean ReceiveNoWait()
         {
-            return Receive(0);
+            return Receive(DapiClient.TIMEOUT_NOWAIT);
         }
 
         public Boolean ReceiveDefault()
         {
-            return Receive(-2);
+            return Receive(DapiClient.TIMEOUT_DEFAULT);
         }
 
         public Boolean Receive(string msgID, long timeout)
@@ -535,10 +535,10 @@ namespace RALRETRA.Connector.Net3
                 throw new InvocationException(e.Message, e);
             }
 
-            if (ret == -1 || ret == -3)
+            if (ret == DapiClient.ERROR_DAPIC || ret == DapiClient.ERROR_VALIDATION)
                 throw new InvocationException(client.ErrorInfoString());
 
-            if (ret == -2)
+            if (ret == DapiClient.ERROR_BACKEND)
                 throw new InvocationBackendException(
                     msg.IsFatalErrorIssued,
                     msg.ErrorCode,
@@ -553,22 +553,22 @@ namespace RALRETRA.Connector.Net3
 
         public Boolean Receive(string msgID)
         {
-            return Receive(msgID, -2);
+            return Receive(msgID, DapiClient.TIMEOUT_DEFAULT);
         }
 
         public Boolean ReceiveInfinite(string msgID)
         {
-            return Receive(msgID, -1);
+            return Receive(msgID, DapiClient.TIMEOUT_INFINITE);
         }
 
         public Boolean ReceiveNoWait(string msgID)
         {
-            return Receive(msgID, 0);
+            return Receive(msgID, DapiClient.TIMEOUT_NOWAIT);
         }
 
         public Boolean ReceiveDefault(string msgID)
         {
-            return Receive(msgID, -2);
+            return Receive(msgID, DapiClient.TIMEOUT_DEFAULT);
         }
 
         public Boolean Browse()
@@ -585,15 +585,15 @@ namespace RALRETRA.Connector.Net3
                 throw new InvocationException(e.Message, e);
             }
 
-            if (ret == -1 || ret == -3)
+            if (ret == DapiClient.ERROR_DAPIC || ret == DapiClient.ERROR_VALIDATION)
             {
                 InvocationInvokeException iie = new InvocationInvokeException(client.ErrorInfoString());
-                iie.validationError = (ret == -3);
+                iie.validationError = (ret == DapiClient.ERROR_VALIDATION);
 
                 throw iie;
             }
 
-            if (ret == -2)
+            if (ret == DapiClient.ERROR_BACKEND)
                 throw new InvocationBackendException(
                     msg.IsFatalErrorIssued,
                     msg.ErrorCode,
@@ -745,7 +745,7 @@ namespace RALRETRA.Connector.Net3
             if (ret != 0)
             {
                 InvocationRequestException ire = new InvocationRequestException("Setting request bytes failed: " + client.ErrorInfoString());
-                ire.validationError = (ret == -3);
+                ire.validationError = (ret == DapiClient.ERROR_VALIDATION);
 
                 throw ire;
             }
