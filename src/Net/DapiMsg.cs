@@ -663,21 +663,21 @@ namespace RALRETRA.Connector.Net
         {
             // This block is an out-slot into which the native call writes a pointer to its
             // response buffer. The size comes back separately through the ref argument.
-            IntPtr ptr = Marshal.AllocCoTaskMem(8);
+            IntPtr ptr = Marshal.AllocCoTaskMem(IntPtr.Size);
 
             try {
-                int size = 0, index;
+                int size = 0, rc;
 
                 try {
                     // Only exceptions thrown by the call itself are wrapped here. The return code
                     // is interpreted below.
-                    index = dapic_getResponseBytes(hDapi, ptr, ref size);
+                    rc = dapic_getResponseBytes(hDapi, ptr, ref size);
                 } catch (Exception e) {
                     throw new RALRETRAConnectorException("Unexpected exception while getting a binary response. ", e);
                 }
                 // Return code 0 means a response was produced. 1 means there is none and yields
                 // null. Any other code is an error and throws with the client's error text.
-                if (index == 0) {
+                if (rc == 0) {
                     // A success code with a null buffer pointer is still treated as "no response"
                     // rather than an empty array.
                     if (Marshal.ReadIntPtr(ptr) == IntPtr.Zero) return null;
@@ -690,7 +690,7 @@ namespace RALRETRA.Connector.Net
                     Marshal.Copy(Marshal.ReadIntPtr(ptr), buf, 0, size);
                     return buf;
                 }
-                if (index == 1) return null;
+                if (rc == 1) return null;
                 throw new RALRETRAConnectorException("Getting response bytes failed: " + client.ErrorInfoString());
             } finally {
                 // This frees just the slot allocated above, on every path including the throws.
@@ -2680,12 +2680,9 @@ namespace RALRETRA.Connector.Net
                 // all the parameter getters.
                 int val = 0, rc = dapic_getParamBool(hDapi, name, ref val);
 
-                if (rc == 0) {
-                    // Any nonzero native int reads as true.
-                    bool temp = (val == 0  ?  false : true);
-
-                    return temp;
-                } else if (rc == 1) return null;
+                // Any nonzero native int reads as true.
+                if (rc == 0) return val != 0;
+                else if (rc == 1) return null;
                 throw new RALRETRAConnectorException(client.ErrorInfoString());
             } catch (RALRETRAConnectorException e) {
                 throw new RALRETRAConnectorException("Cannot get a boolean parameter " + name + ".", e);
@@ -2882,9 +2879,9 @@ namespace RALRETRA.Connector.Net
                 for (uint rowNumber = 1; rowNumber <= rowCount; rowNumber++) {
                     // Each row handle must be released after its fields are copied. Every value is
                     // a managed copy, so nothing in the table refers to the handle afterwards.
-                    IntPtr hInPrms = dapic_getRsRow(hDapi, rowNumber);
+                    IntPtr hRow = dapic_getRsRow(hDapi, rowNumber);
 
-                    if (hInPrms == IntPtr.Zero) throw new RALRETRAConnectorException("Cannot read resultset row."); 
+                    if (hRow == IntPtr.Zero) throw new RALRETRAConnectorException("Cannot read resultset row."); 
 
                     DataRow row = dataTable.NewRow();
 
@@ -2893,31 +2890,31 @@ namespace RALRETRA.Connector.Net
                         case DapiCParamType.BOOLEAN:
                             // Row getters return DBNull.Value for a native NULL, because a DataRow
                             // cell cannot hold a plain null for typed columns.
-                            row[d.Value.Name] = GetRowBool(hInPrms, d.Value.Name);
+                            row[d.Value.Name] = GetRowBool(hRow, d.Value.Name);
                             break;
                         case DapiCParamType.LONG:
-                            row[d.Value.Name] = GetRowInteger(hInPrms, d.Value.Name);
+                            row[d.Value.Name] = GetRowInteger(hRow, d.Value.Name);
                             break;
                         case DapiCParamType.DOUBLE:
-                            row[d.Value.Name] = GetRowDouble(hInPrms, d.Value.Name);
+                            row[d.Value.Name] = GetRowDouble(hRow, d.Value.Name);
                             break;
                         case DapiCParamType.STRING:
-                            row[d.Value.Name] = GetRowString(hInPrms, d.Value.Name);
+                            row[d.Value.Name] = GetRowString(hRow, d.Value.Name);
                             break;
                         case DapiCParamType.BINARY:
-                            row[d.Value.Name] = GetRowBytes(hInPrms, d.Value.Name);
+                            row[d.Value.Name] = GetRowBytes(hRow, d.Value.Name);
                             break;
                         case DapiCParamType.DATE:
-                            row[d.Value.Name] = GetRowDate(hInPrms, d.Value.Name);
+                            row[d.Value.Name] = GetRowDate(hRow, d.Value.Name);
                             break;
                         case DapiCParamType.TIME:
-                            row[d.Value.Name] = GetRowTime(hInPrms, d.Value.Name);
+                            row[d.Value.Name] = GetRowTime(hRow, d.Value.Name);
                             break;
                         case DapiCParamType.DATETIME:
-                            row[d.Value.Name] = GetRowDateTime(hInPrms, d.Value.Name);
+                            row[d.Value.Name] = GetRowDateTime(hRow, d.Value.Name);
                             break;
                         case DapiCParamType.TIMESTAMP:
-                            row[d.Value.Name] = GetRowTimestamp(hInPrms, d.Value.Name);
+                            row[d.Value.Name] = GetRowTimestamp(hRow, d.Value.Name);
                             break;
                         default:
                             throw new RALRETRAConnectorException("Column " + d.Value.Name + " has an invalid type.");
@@ -2926,7 +2923,7 @@ namespace RALRETRA.Connector.Net
                     dataTable.Rows.Add(row);
                     // The release return code is not checked here, unlike the parameter-set
                     // release in GetOutRowset.
-                    dapic_releaseRsRow(ref hInPrms);
+                    dapic_releaseRsRow(ref hRow);
                 }
                 return dataTable;
             } catch (RALRETRAConnectorException e) {
@@ -2999,11 +2996,8 @@ namespace RALRETRA.Connector.Net
             try {
                 int val = 0, rc = dapic_getRowBool(hRow, name, ref val);
 
-                if (rc == 0) {
-                    bool temp = (val == 0  ?  false : true);
-
-                    return temp;
-                } else if (rc == 1) return DBNull.Value;
+                if (rc == 0) return val != 0;
+                else if (rc == 1) return DBNull.Value;
                 throw new RALRETRAConnectorException(client.ErrorInfoString());
             } catch (RALRETRAConnectorException e) {
                 throw new RALRETRAConnectorException("Cannot get a boolean entry " + name + ".", e);
@@ -3255,11 +3249,8 @@ namespace RALRETRA.Connector.Net
                 // for a NULL, like the row getters.
                 int val = 0, rc = dapic_getParamsetBool(hPrms, name, ref val);
 
-                if (rc == 0) {
-                    bool temp = (val == 0  ?  false : true);
-
-                    return temp;
-                } else if (rc == 1) return DBNull.Value;
+                if (rc == 0) return val != 0;
+                else if (rc == 1) return DBNull.Value;
                 throw new RALRETRAConnectorException(client.ErrorInfoString());
             } catch (RALRETRAConnectorException e) {
                 throw new RALRETRAConnectorException("Cannot get a boolean entry " + name + ".", e);
