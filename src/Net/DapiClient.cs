@@ -194,8 +194,7 @@ namespace RALRETRA.Connector.Net
                 if (dapic_setWrapperEnvironment(Environment.Version.ToString()) != DAPIC_OK)
                     return IntPtr.Zero;
 
-                IntPtr hc = dapic_initClient(cfgFile);
-                return hc;
+                return dapic_initClient(cfgFile);
             }
             catch (Exception e)
             {
@@ -849,8 +848,7 @@ namespace RALRETRA.Connector.Net
             {
                 // Parameters are copied in before queueing for the same reason as in CallService.
                 dapi.SetInParams();      // copy in params to DapiC CB
-                int ret = dapic_putDapiRequest(dapi.hDapi);
-                return ret;
+                return dapic_putDapiRequest(dapi.hDapi);
             }
             catch (RALRETRAConnectorException e)
             {
@@ -869,8 +867,7 @@ namespace RALRETRA.Connector.Net
         {
             try
             {
-                int ret = dapic_putDapiRequest(dapi.hDapi);
-                return ret;
+                return dapic_putDapiRequest(dapi.hDapi);
             }
             catch (RALRETRAConnectorException e)
             {
@@ -981,8 +978,7 @@ namespace RALRETRA.Connector.Net
         {
             try
             {
-                int ret = dapic_browseDapiResponse(dapi.hDapi);
-                return ret;
+                return dapic_browseDapiResponse(dapi.hDapi);
             }
             catch (RALRETRAConnectorException e)
             {
