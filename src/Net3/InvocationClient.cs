@@ -383,9 +383,9 @@ namespace RALRETRA.Connector.Net3
 					throw new InvocationClientException("Error setting event listener");
 				}
 			}
-			catch (RALRETRA.Connector.Net.RALRETRAConnectorException tife)
+			catch (RALRETRA.Connector.Net.RALRETRAConnectorException e)
 			{
-				throw new InvocationClientException(tife.Message, tife.InnerException);
+				throw new InvocationClientException(e.Message, e.InnerException);
 			}
 			catch (Exception e)
 			{
@@ -405,9 +405,9 @@ namespace RALRETRA.Connector.Net3
 					throw new InvocationClientException("Error setting event listener");
 				}
 			}
-			catch (RALRETRA.Connector.Net.RALRETRAConnectorException tife)
+			catch (RALRETRA.Connector.Net.RALRETRAConnectorException e)
 			{
-				throw new InvocationClientException(tife.Message, tife.InnerException);
+				throw new InvocationClientException(e.Message, e.InnerException);
 			}
 			catch (Exception e)
 			{
